@@ -1,0 +1,186 @@
+using System;
+using System.Collections.Generic;
+using System.Data.SqlClient;
+public class GovernaceAudit
+{
+    /// <summary>
+    /// Replaces ProcessedById with the user's e-mail in ProcessedBy, first for
+    /// GovernanceAudit_Management and then for GovernanceAudit_Messaging, and drops ProcessedById
+    /// from each. Errors are rethrown, so a failure in the first table stops the second from being
+    /// migrated.
+    /// </summary>
+    public void Migrate(string _connectionString)
+    {
+        List<OldGAConfiguration> oldGAConfigs = new List<OldGAConfiguration>();
+        using (var connection = new SqlConnection(_connectionString))
+        {
+            try
+            {
+                var command = new SqlCommand($"SELECT Id, ProcessedById FROM [dbo].[GovernanceAudit_Management]", connection);
+                connection.Open();
+
+
+                // Rows are buffered and the reader is closed before the Users lookups, because
+                // only one reader can be open per connection.
+                var reader = command.ExecuteReader();
+                if (reader.HasRows)
+                {
+
+                    while (reader.Read())
+                    {
+                        var OldGAConfiguration = new OldGAConfiguration();
+                        // This cast throws on a NULL ProcessedById, which aborts this table before
+                        // anything is updated or dropped.
+                        OldGAConfiguration.ProcessedById = (Guid)reader["ProcessedById"];
+                        OldGAConfiguration.Id = (Guid)reader["Id"];
+                        oldGAConfigs.Add(OldGAConfiguration);
+                    }
+                    reader.Close();
+
+                    var newGAConfigs = new List<NewGAConfiguration>();
+                    foreach (var config in oldGAConfigs)
+                    {
+                        NewGAConfiguration _new = new NewGAConfiguration();
+                        _new.Id = config.Id;
+                        
+                            var command1 = new SqlCommand($"SELECT EmailId FROM Users WHERE Id = @Id", connection);
+                            command1.Parameters.AddWithValue("@Id", config.ProcessedById);
+                            var readerResources = command1.ExecuteReader();
+                            if (readerResources.HasRows)
+                            {
+                                // If Users has several rows with this Id, the last e-mail read is
+                                // kept. If it has none, ProcessedBy remains null.
+                                while (readerResources.Read())
+                                {
+                                    _new.ProcessedBy = (string)readerResources["EmailId"];
+                                }
+
+                            }
+                            readerResources.Close();
+                        
+                        newGAConfigs.Add(_new);
+
+                    }
+
+                    foreach (var config in newGAConfigs)
+                    {
+                        var command1 = new SqlCommand($"UPDATE GovernanceAudit_Management SET ProcessedBy = @ProcessedBy WHERE Id = @Id", connection);
+                        command1.Parameters.AddWithValue("@ProcessedBy", config.ProcessedBy);
+                        command1.Parameters.AddWithValue("@Id", config.Id);
+                        command1.ExecuteNonQuery();
+
+                    }
+                    // ProcessedById is dropped only after all ProcessedBy values are written,
+                    // since they were derived from it.
+                    var command2 = new SqlCommand("ALTER TABLE GovernanceAudit_Management DROP COLUMN ProcessedById", connection);
+                    command2.ExecuteNonQuery();
+                }
+                else
+                {
+                    reader.Close();
+
+                    // With no rows, the column is still dropped, so both branches leave the same
+                    // schema.
+                    var command2 = new SqlCommand("ALTER TABLE GovernanceAudit_Management DROP COLUMN ProcessedById", connection);
+                    command2.ExecuteNonQuery();
+                }
+            }
+            catch (Exception ex)
+            {
+                throw ex;
+            }
+            finally
+            {
+                connection.Close();
+            }
+        }
+
+        // This is the second table, migrated by the same steps on a new connection.
+        oldGAConfigs = new List<OldGAConfiguration>();
+        using (var connection = new SqlConnection(_connectionString))
+        {
+            try
+            {
+                var command = new SqlCommand($"SELECT Id, ProcessedById FROM [dbo].[GovernanceAudit_Messaging]", connection);
+                connection.Open();
+
+
+                var reader = command.ExecuteReader();
+                if (reader.HasRows)
+                {
+
+                    while (reader.Read())
+                    {
+                        var OldGAConfiguration = new OldGAConfiguration();
+                        OldGAConfiguration.ProcessedById = (Guid)reader["ProcessedById"];
+                        OldGAConfiguration.Id = (Guid)reader["Id"];
+                        oldGAConfigs.Add(OldGAConfiguration);
+                    }
+                    reader.Close();
+
+                    var newGAConfigs = new List<NewGAConfiguration>();
+                    foreach (var config in oldGAConfigs)
+                    {
+                        NewGAConfiguration _new = new NewGAConfiguration();
+                        _new.Id = config.Id;
+
+                        var command1 = new SqlCommand($"SELECT EmailId FROM Users WHERE Id = @Id", connection);
+                        command1.Parameters.AddWithValue("@Id", config.ProcessedById);
+                        var readerResources = command1.ExecuteReader();
+                        if (readerResources.HasRows)
+                        {
+                            while (readerResources.Read())
+                            {
+                                _new.ProcessedBy = (string)readerResources["EmailId"];
+                            }
+
+                        }
+                        readerResources.Close();
+
+                        newGAConfigs.Add(_new);
+
+                    }
+
+                    foreach (var config in newGAConfigs)
+                    {
+                        var command1 = new SqlCommand($"UPDATE GovernanceAudit_Messaging SET ProcessedBy = @ProcessedBy WHERE Id = @Id", connection);
+                        command1.Parameters.AddWithValue("@ProcessedBy", config.ProcessedBy);
+                        command1.Parameters.AddWithValue("@Id", config.Id);
+                        command1.ExecuteNonQuery();
+
+                    }
+                    // The drop comes after the updates for the same reason as in the first table.
+                    var command2 = new SqlCommand("ALTER TABLE GovernanceAudit_Messaging DROP COLUMN ProcessedById", connection);
+                    command2.ExecuteNonQuery();
+                }
+                else
+                {
+                    reader.Close();
+
+                    var command2 = new SqlCommand("ALTER TABLE GovernanceAudit_Messaging DROP COLUMN ProcessedById", connection);
+                    command2.ExecuteNonQuery();
+                }
+            }
+            catch (Exception ex)
+            {
+                throw ex;
+            }
+            finally
+            {
+                connection.Close();
+            }
+        }
+    }
+    }
+    public class OldGAConfiguration
+    {
+        public Guid Id { get; set; }
+        public Guid ProcessedById { get; set; }
+
+    }
+    public class NewGAConfiguration
+    {
+        public Guid Id { get; set; }
+
+        public string ProcessedBy { get; set; }
+    }
