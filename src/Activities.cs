@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
-using ServiceBusExplorer.Enums;
 using Newtonsoft.Json;
-using ServiceBusExplorer.Helpers;
 using System.Data.SqlClient;
 
 public class Activities

@@ -1,4 +1,3 @@
-using Renvevio.CommandCenter.Enums;
 using System;
 using System.Collections.Generic;
 using System.Data.SqlClient;
