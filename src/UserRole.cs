@@ -175,8 +175,8 @@ public class UserRole
                     _CAResourceGuidList.Add(_CANewResourceGuid);
                 }
               
-                reader.Close();
             }
+            reader.Close();
             if(_CAResourceGuidList.Count>0)
             {
                 foreach (Guid _CANewResourceGuid in _CAResourceGuidList)
