@@ -65,7 +65,7 @@ namespace SqlServerStandIn
                         {
                             0x12 => PreLoginReply(),
                             0x10 => LoginReply(),
-                            0x01 => Run(Encoding.Unicode.GetString(message, SkipAllHeaders(message), message.Length - SkipAllHeaders(message)), new List<KeyValuePair<string, object>>()),
+                            0x01 => Run(Encoding.Unicode.GetString(message[SkipAllHeaders(message)..]), new List<KeyValuePair<string, object>>()),
                             0x03 => RunRpc(message),
                             0x06 => Tokens(w => Done(w, DoneAttention, 0)),
                             _ => Tokens(w => Error(w, 50000, $"Request type 0x{type:X2} is not supported by the stand-in.")),
