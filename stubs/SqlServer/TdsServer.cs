@@ -290,27 +290,7 @@ namespace SqlServerStandIn
             {
                 w.Write(0u);
                 w.Write((ushort)0x0001);
-                switch (result.Types[i])
-                {
-                    case "uniqueidentifier":
-                        w.Write(new byte[] { 0x24, 16 });
-                        break;
-                    case "bit":
-                        w.Write(new byte[] { 0x68, 1 });
-                        break;
-                    case "int":
-                    case "integer":
-                        w.Write(new byte[] { 0x26, 4 });
-                        break;
-                    case "bigint":
-                        w.Write(new byte[] { 0x26, 8 });
-                        break;
-                    default:
-                        w.Write((byte)0xE7);
-                        w.Write((ushort)0xFFFF);
-                        w.Write(Collation);
-                        break;
-                }
+                w.Write(TypeInfo(result.Types[i]));
                 BVarChar(w, result.Names[i]);
             }
             foreach (object[] row in result.Rows)
@@ -320,7 +300,7 @@ namespace SqlServerStandIn
                 {
                     switch (SqlEngine.ToClrValue(result.Types[i], row[i]))
                     {
-                        case null when result.Types[i] is "uniqueidentifier" or "bit" or "int" or "integer" or "bigint":
+                        case null when TypeInfo(result.Types[i])[0] != 0xE7:
                             w.Write((byte)0);
                             break;
                         case null:
@@ -356,6 +336,16 @@ namespace SqlServerStandIn
                 }
             }
         }
+
+        /// <summary>TYPE_INFO for a declared column type: GUID, BITN, INTN(4 or 8), else NVARCHAR(max) with the collation.</summary>
+        private static byte[] TypeInfo(string declaredType) => declaredType switch
+        {
+            "uniqueidentifier" => new byte[] { 0x24, 16 },
+            "bit" => new byte[] { 0x68, 1 },
+            "int" or "integer" => new byte[] { 0x26, 4 },
+            "bigint" => new byte[] { 0x26, 8 },
+            _ => new byte[] { 0xE7, 0xFF, 0xFF }.Concat(Collation).ToArray(),
+        };
 
         private static byte[] Tokens(Action<BinaryWriter> write)
         {
