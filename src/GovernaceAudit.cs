@@ -7,11 +7,13 @@ public class GovernaceAudit
     /// Replaces ProcessedById with the user's e-mail in ProcessedBy, first for
     /// GovernanceAudit_Management and then for GovernanceAudit_Messaging, and drops ProcessedById
     /// from each. Errors are rethrown, so a failure in the first table stops the second from being
-    /// migrated.
+    /// migrated. A run after such a failure finds the first table's ProcessedById dropped already,
+    /// and goes on with the second table.
     /// </summary>
     public void Migrate(string _connectionString)
     {
         List<OldGAConfiguration> oldGAConfigs = new List<OldGAConfiguration>();
+        if (HasColumn(_connectionString, "GovernanceAudit_Management", "ProcessedById"))
         using (var connection = new SqlConnection(_connectionString))
         {
             try
@@ -49,7 +51,7 @@ public class GovernaceAudit
                             if (readerResources.HasRows)
                             {
                                 // If Users has several rows with this Id, the last e-mail read is
-                                // kept. If it has none, ProcessedBy remains null.
+                                // kept. If it has none, ProcessedBy is written as NULL.
                                 while (readerResources.Read())
                                 {
                                     _new.ProcessedBy = (string)readerResources["EmailId"];
@@ -65,7 +67,7 @@ public class GovernaceAudit
                     foreach (var config in newGAConfigs)
                     {
                         var command1 = new SqlCommand($"UPDATE GovernanceAudit_Management SET ProcessedBy = @ProcessedBy WHERE Id = @Id", connection);
-                        command1.Parameters.AddWithValue("@ProcessedBy", config.ProcessedBy);
+                        command1.Parameters.AddWithValue("@ProcessedBy", (object)config.ProcessedBy ?? DBNull.Value);
                         command1.Parameters.AddWithValue("@Id", config.Id);
                         command1.ExecuteNonQuery();
 
@@ -144,7 +146,7 @@ public class GovernaceAudit
                     foreach (var config in newGAConfigs)
                     {
                         var command1 = new SqlCommand($"UPDATE GovernanceAudit_Messaging SET ProcessedBy = @ProcessedBy WHERE Id = @Id", connection);
-                        command1.Parameters.AddWithValue("@ProcessedBy", config.ProcessedBy);
+                        command1.Parameters.AddWithValue("@ProcessedBy", (object)config.ProcessedBy ?? DBNull.Value);
                         command1.Parameters.AddWithValue("@Id", config.Id);
                         command1.ExecuteNonQuery();
 
@@ -169,6 +171,18 @@ public class GovernaceAudit
             {
                 connection.Close();
             }
+        }
+    }
+
+    private bool HasColumn(string _connectionString, string table, string column)
+    {
+        using (var connection = new SqlConnection(_connectionString))
+        {
+            var command = new SqlCommand("SELECT COUNT(*) FROM INFORMATION_SCHEMA.COLUMNS WHERE TABLE_NAME = @Table AND COLUMN_NAME = @Column", connection);
+            command.Parameters.AddWithValue("@Table", table);
+            command.Parameters.AddWithValue("@Column", column);
+            connection.Open();
+            return (int)command.ExecuteScalar() > 0;
         }
     }
     }

@@ -31,6 +31,10 @@ namespace SqlServerStandIn
             db = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = databaseFile }.ToString());
             db.Open();
             db.CreateFunction("NEWID", () => Guid.NewGuid().ToString().ToUpperInvariant());
+            using var view = db.CreateCommand();
+            view.CommandText = "CREATE TEMP VIEW INFORMATION_SCHEMA_COLUMNS AS SELECT t.name AS TABLE_NAME, c.name AS COLUMN_NAME"
+                + " FROM sqlite_master t JOIN pragma_table_info(t.name) c WHERE t.type = 'table'";
+            view.ExecuteNonQuery();
         }
 
         /// <summary>
@@ -86,13 +90,15 @@ namespace SqlServerStandIn
         }
 
         /// <summary>
-        /// T-SQL to SQLite: drops the dbo schema prefix and "(max)" sizes, compares uniqueidentifier
+        /// T-SQL to SQLite: drops the dbo schema prefix and "(max)" sizes, reads
+        /// INFORMATION_SCHEMA.COLUMNS from a view over SQLite's tables, compares uniqueidentifier
         /// columns regardless of case as SQL Server does, and splits a DROP COLUMN of several columns
         /// into one statement a column. SQLite reads [bracketed] names as they are.
         /// </summary>
         public static string Rewrite(string sql)
         {
             sql = Regex.Replace(sql, @"\[dbo\]\.|\bdbo\.", "", RegexOptions.IgnoreCase);
+            sql = Regex.Replace(sql, @"\bINFORMATION_SCHEMA\.COLUMNS\b", "INFORMATION_SCHEMA_COLUMNS", RegexOptions.IgnoreCase);
             sql = Regex.Replace(sql, @"\(\s*max\s*\)", "", RegexOptions.IgnoreCase);
             sql = Regex.Replace(sql, @"\buniqueidentifier\b", "uniqueidentifier COLLATE NOCASE", RegexOptions.IgnoreCase);
             return Regex.Replace(sql, @"ALTER\s+TABLE\s+(\S+)\s+DROP\s+COLUMN\s+([^;\r\n]+)", match => string.Join("; ",
