@@ -24,8 +24,8 @@ public class Activities
     /// <summary>
     /// Rewrites every stored activity configuration in two passes, first the Activityconfigurations
     /// table and then the Activities table, using the same mapping and lookups for both. Each pass
-    /// opens its own connection, so a failure in the first pass does not prevent the second from
-    /// running.
+    /// opens its own connection. Errors are rethrown, so a failure in the first pass stops the
+    /// second, and a run after a failure converts only the rows still in the old shape.
     /// </summary>
     public void Migrate(string _connectionString)
     {
@@ -34,8 +34,8 @@ public class Activities
         List <OldConfigurations> oldConfigs = new List<OldConfigurations>();
         using (var connection = new SqlConnection(_connectionString))
         {
-            // Any exception ends this pass without being reported. Rows already updated stay
-            // updated, and the rest keep their old JSON.
+            // Any exception ends this pass and is rethrown. Rows already updated stay updated, and
+            // the rest keep their old JSON.
             try
             {
                 var command = new SqlCommand($"SELECT Id,Configuration from Activityconfigurations", connection);
@@ -53,6 +53,12 @@ public class Activities
                     {
                         var OldConfiguration = new OldConfigurations();
                         var config = (string)reader["Configuration"];
+                        // A row that an earlier, failed run converted has SourceAzureId already,
+                        // and is left as it is.
+                        if (Newtonsoft.Json.Linq.JObject.Parse(config).ContainsKey("SourceAzureId"))
+                        {
+                            continue;
+                        }
                         // The stored JSON still has the old shape, with the source and destination
                         // as strings, so it is read as OldConfig rather than NewConfig.
                         OldConfiguration.activityConfiguration = JsonSerializerHelper.Deserialize<OldConfig>(config);
@@ -131,6 +137,7 @@ public class Activities
             }
             catch (Exception)
             {
+                throw;
             }
             finally
             {
@@ -157,6 +164,10 @@ public class Activities
                     {
                         var OldConfiguration = new OldConfigurations();
                         var config = (string)reader["Configuration"];
+                        if (Newtonsoft.Json.Linq.JObject.Parse(config).ContainsKey("SourceAzureId"))
+                        {
+                            continue;
+                        }
                         OldConfiguration.activityConfiguration = JsonSerializerHelper.Deserialize<OldConfig>(config);
                         OldConfiguration.Id = (Guid)reader["Id"];
                         oldConfigs.Add(OldConfiguration);
@@ -221,6 +232,7 @@ public class Activities
             }
             catch (Exception)
             {
+                throw;
             }
             finally
             {
