@@ -32,11 +32,9 @@ using System.Xml.Serialization;
                         {
                             OldConfiguration old = new OldConfiguration();
 
-                            // Rows with no configuration get a null MonitorConfiguration, and a
-                            // threshold or status row in that state fails below when its Threshold
-                            // or HealthStatus is read. A DBNull value does not equal null here, so
-                            // the string cast would fail on it.
-                            if ((dr["SerializedConfiguration"] == null) || (string)dr["SerializedConfiguration"] == string.Empty)
+                            // Rows with no configuration, NULL or empty, get a null
+                            // MonitorConfiguration and are left as they are below.
+                            if ((dr["SerializedConfiguration"] == DBNull.Value) || (string)dr["SerializedConfiguration"] == string.Empty)
                             {
                                 old.MonitorConfiguration = null;
                             }
@@ -61,6 +59,10 @@ using System.Xml.Serialization;
                         List<NewConfiguration> newConfigurations = new List<NewConfiguration>();
                         foreach (OldConfiguration old in oldConfiguration)
                         {
+                            if (old.MonitorConfiguration == null)
+                            {
+                                continue;
+                            }
                             NewConfiguration newConfiguration = new NewConfiguration();
                             newConfiguration.Type = old.Type;
                             newConfiguration.Id = old.Id;
