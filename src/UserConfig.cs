@@ -47,7 +47,8 @@ public class NewUserConfig
 }
 
 /// <summary>
-/// Pairs a Roles row Id with its parsed config. OldUserConfig is null when JsonConfig was empty.
+/// Pairs a Roles row Id with its parsed config. OldUserConfig is null when JsonConfig was NULL or
+/// empty.
 /// </summary>
 public class OldUserConfigList
 {

@@ -30,10 +30,9 @@ public class UserRole
                         OldUserConfigList oldUserConfigList = new OldUserConfigList();
                         oldUserConfigList.Id =(int)reader["Id"];
 
-                        // A DBNull column value is not null and does not cast to string, so this
-                        // check catches only empty strings. The null OldUserConfig it stores is
-                        // then dereferenced during conversion.
-                        if(reader["JsonConfig"]== null || (string) reader["JsonConfig"] == string.Empty)
+                        // A NULL or empty JsonConfig stores a null OldUserConfig, and the role is
+                        // then left as it is.
+                        if(reader["JsonConfig"]== DBNull.Value || (string) reader["JsonConfig"] == string.Empty)
                         {
                             oldUserConfigList.OldUserConfig = null;
                         }
@@ -51,6 +50,10 @@ public class UserRole
                         List<NewUserConfigList> _NewUserConfigList = new List<NewUserConfigList>();
                         foreach(OldUserConfigList olduserconfiglist in _UserConfigToModifyList)
                         {
+                            if (olduserconfiglist.OldUserConfig == null)
+                            {
+                                continue;
+                            }
                             NewUserConfigList _NewUserConfigListitem = new NewUserConfigList();
                             _NewUserConfigListitem.Id = olduserconfiglist.Id;
                             NewUserConfig _NewUserConfig = new NewUserConfig();
@@ -70,15 +73,15 @@ public class UserRole
                             _NewUserConfig.Activities = olduserconfiglist.OldUserConfig.Activities;
                           
                                 // Manage in any of Monitoring, Data_Monitoring or Watch_Monitoring
-                                // gives both Read_Only and Manage. Any one of these lists being
-                                // null throws here.
-                                if (olduserconfiglist.OldUserConfig.Monitoring.IndexOf("Manage") > -1 || olduserconfiglist.OldUserConfig.Data_Monitoring.IndexOf("Manage") > -1 || olduserconfiglist.OldUserConfig.Watch_Monitoring.IndexOf("Manage") > -1)
+                                // gives both Read_Only and Manage. A list missing from the old JSON
+                                // is null and counts as empty.
+                                if (olduserconfiglist.OldUserConfig.Monitoring?.IndexOf("Manage") > -1 || olduserconfiglist.OldUserConfig.Data_Monitoring?.IndexOf("Manage") > -1 || olduserconfiglist.OldUserConfig.Watch_Monitoring?.IndexOf("Manage") > -1)
                                 {
                                     _NewUserConfig.Monitoring = new List<string>();
                                     _NewUserConfig.Monitoring.Add("Read_Only");
                                     _NewUserConfig.Monitoring.Add("Manage");
                                 }
-                                else if (olduserconfiglist.OldUserConfig.Monitoring.IndexOf("View_Alert_History") > -1 || olduserconfiglist.OldUserConfig.Monitoring.IndexOf("Read_Only") > -1 || olduserconfiglist.OldUserConfig.Data_Monitoring.IndexOf("Read_Only") > -1 || olduserconfiglist.OldUserConfig.Watch_Monitoring.IndexOf("Read_Only") > -1)
+                                else if (olduserconfiglist.OldUserConfig.Monitoring?.IndexOf("View_Alert_History") > -1 || olduserconfiglist.OldUserConfig.Monitoring?.IndexOf("Read_Only") > -1 || olduserconfiglist.OldUserConfig.Data_Monitoring?.IndexOf("Read_Only") > -1 || olduserconfiglist.OldUserConfig.Watch_Monitoring?.IndexOf("Read_Only") > -1)
                                 {
                                     _NewUserConfig.Monitoring = new List<string>();
                                     _NewUserConfig.Monitoring.Add("Read_Only");
