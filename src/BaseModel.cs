@@ -112,11 +112,11 @@ public static class XMLSerializerHelper
     public static T DeserializeFromXmlFile<T>(string FileName)
     {
 
-        string requestXml = System.IO.File.ReadAllText(FileName);
+        byte[] requestXml = System.IO.File.ReadAllBytes(FileName);
         T result;
-        // Re-encoding to UTF-8 bytes lets the XML encoding declaration be honored, and the
-        // serializer reads from the stream.
-        using (MemoryStream memStream = new MemoryStream(Encoding.UTF8.GetBytes(requestXml)))
+        // The file's own bytes go to the serializer, so its byte order mark or XML encoding
+        // declaration decides how they are read.
+        using (MemoryStream memStream = new MemoryStream(requestXml))
         {
             XmlSerializer serializer = new XmlSerializer(typeof(T));
             result = (T)serializer.Deserialize(memStream);
