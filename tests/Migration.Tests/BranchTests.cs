@@ -1,4 +1,5 @@
 using System.Data.SqlClient;
+using System.Text;
 using Xunit;
 
 namespace MigrationTests
@@ -20,16 +21,43 @@ namespace MigrationTests
         }
 
         [Fact]
-        public void GovernanceAndAuditStopsWhenTheUserIsGoneAndKeepsItsColumn()
+        public void GovernanceAndAuditWritesNullForAGoneUserAndARunAfterAFailureFinishesTheSecondTable()
         {
-            Guid row = Guid.NewGuid();
-            Exec("INSERT INTO GovernanceAudit_Management (Id, ProcessedById) VALUES (@p0, @p1)", row, Guid.NewGuid());
+            Guid user = Guid.NewGuid(), gone = Guid.NewGuid(), kept = Guid.NewGuid(), orphan = Guid.NewGuid();
+            Exec("INSERT INTO Users (Id, EmailId) VALUES (@p0, @p1)", user, "ann@example.com");
+            Exec("INSERT INTO GovernanceAudit_Management (Id, ProcessedById) VALUES (@p0, @p1), (@p2, @p3)", kept, user, orphan, gone);
+            Exec("INSERT INTO GovernanceAudit_Messaging (Id) VALUES (@p0)", Guid.NewGuid());
 
-            var error = Assert.Throws<SqlException>(() => new GovernaceAudit().Migrate(ConnectionString));
+            Assert.Throws<InvalidCastException>(() => new GovernaceAudit().Migrate(ConnectionString));
+            Exec("UPDATE GovernanceAudit_Messaging SET ProcessedById = @p0", gone);
+            new GovernaceAudit().Migrate(ConnectionString);
 
-            Assert.Contains("expects the parameter '@ProcessedBy', which was not supplied", error.Message);
+            Assert.Equal("ann@example.com", Scalar("SELECT ProcessedBy FROM GovernanceAudit_Management WHERE Id = @p0", kept));
+            Assert.Equal(DBNull.Value, Scalar("SELECT ProcessedBy FROM GovernanceAudit_Management WHERE Id = @p0", orphan));
+            Assert.Equal(DBNull.Value, Scalar("SELECT ProcessedBy FROM GovernanceAudit_Messaging"));
+            Assert.Throws<SqlException>(() => Rows("SELECT ProcessedById FROM GovernanceAudit_Messaging"));
+        }
 
-            Assert.Single(Rows("SELECT ProcessedById FROM GovernanceAudit_Management WHERE Id = @p0", row));
+        [Fact]
+        public void ActivitiesStopAtABadConfigurationAndARunAfterItConvertsOnlyTheRest()
+        {
+            Guid source = Guid.NewGuid(), nullRow = Guid.NewGuid(), badRow = Guid.NewGuid();
+            Exec("INSERT INTO Resources (Id, AzureResourceId, Type) VALUES (@p0, @p1, @p2)", source, "/queues/in", 2);
+            const string old = "{\"Type\":7,\"SourceResourceId\":\"/queues/in\"}";
+            Exec("INSERT INTO Activityconfigurations (Id, Configuration) VALUES (@p0, @p1), (@p2, NULL)", Guid.NewGuid(), old, nullRow);
+            Exec("INSERT INTO Activities (Id, Configuration) VALUES (@p0, @p1), (@p2, @p3)", Guid.NewGuid(), old, badRow, "{not json");
+
+            Assert.Throws<InvalidCastException>(() => new Activities().Migrate(ConnectionString));
+            Exec("UPDATE Activityconfigurations SET Configuration = @p0 WHERE Id = @p1", old, nullRow);
+            Assert.ThrowsAny<Newtonsoft.Json.JsonException>(() => new Activities().Migrate(ConnectionString));
+            Exec("UPDATE Activities SET Configuration = @p0 WHERE Id = @p1", old, badRow);
+            new Activities().Migrate(ConnectionString);
+
+            foreach (var row in Rows("SELECT Configuration FROM Activityconfigurations").Concat(Rows("SELECT Configuration FROM Activities")))
+            {
+                var config = JsonSerializerHelper.Deserialize<NewConfig>((string)row[0]);
+                Assert.Equal(("/queues/in", source), (config.SourceAzureId, config.SourceResourceId));
+            }
         }
 
         [Fact]
@@ -72,6 +100,11 @@ namespace MigrationTests
             Assert.Throws<ArgumentException>(() => JsonSerializerHelper.Serialize(null));
             Assert.Throws<ArgumentException>(() => JsonSerializerHelper.Deserialize<MonitorIssues>((string)null));
             Assert.Throws<ArgumentException>(() => XMLSerializerHelper.Deserialize<ThresholdMonitor>((string)null));
+
+            string file = Path.GetTempFileName();
+            File.WriteAllBytes(file, Encoding.Latin1.GetBytes("<?xml version=\"1.0\" encoding=\"ISO-8859-1\"?><ThresholdMonitor><StartTime>Café</StartTime></ThresholdMonitor>"));
+            Assert.Equal("Café", XMLSerializerHelper.DeserializeFromXmlFile<ThresholdMonitor>(file).StartTime);
+            File.Delete(file);
         }
     }
 }

@@ -39,6 +39,9 @@ namespace MigrationTests
             Guid threshold = Guid.NewGuid(), status = Guid.NewGuid();
             Exec("INSERT INTO Monitors (Id, Name, Type, SerializedConfiguration) VALUES (@p0, @p1, @p2, @p3), (@p4, @p5, @p6, @p7)",
                 threshold, "threshold", MonitorType.Threshold, ThresholdXml, status, "status", MonitorType.Status, StatusXml);
+            Guid emptyThreshold = Guid.NewGuid(), nullStatus = Guid.NewGuid();
+            Exec("INSERT INTO Monitors (Id, Name, Type, SerializedConfiguration) VALUES (@p0, @p1, @p2, @p3), (@p4, @p5, @p6, NULL)",
+                emptyThreshold, "empty", MonitorType.Threshold, "", nullStatus, "none", MonitorType.Status);
 
             new Monitors().Migrate(ConnectionString);
 
@@ -50,6 +53,8 @@ namespace MigrationTests
             var newStatus = XMLSerializerHelper.Deserialize<StatusMonitor>((string)Scalar("SELECT SerializedConfiguration FROM Monitors WHERE Id = @p0", status));
             Assert.Equal(new[] { "Friday" }, newStatus.DaysOfWeek);
             Assert.Equal(new[] { "09:00" }, newStatus.TimesOfDay);
+            Assert.Equal(string.Empty, Scalar("SELECT SerializedConfiguration FROM Monitors WHERE Id = @p0", emptyThreshold));
+            Assert.Equal(DBNull.Value, Scalar("SELECT SerializedConfiguration FROM Monitors WHERE Id = @p0", nullStatus));
         }
 
         [Fact]
@@ -145,6 +150,7 @@ namespace MigrationTests
             Exec("INSERT INTO CompositeApplications (Id) VALUES (@p0), (@p1)", appId, otherApp);
             Exec("INSERT INTO Roles (Id, JsonConfig, Role) VALUES (@p0, @p1, @p2), (@p3, @p1, @p4), (@p5, @p6, @p7)", 1, "{}", "Admin", 3, "User", 4,
                 "{\"IsAdmin\":true,\"Monitoring\":[],\"Data_Monitoring\":[\"Manage\"],\"Watch_Monitoring\":[],\"Service_Bus\":[\"Read_Only\"]}", "Custom");
+            Exec("INSERT INTO Roles (Id, JsonConfig) VALUES (@p0, NULL), (@p1, @p2), (@p3, @p4)", 5, 6, "", 7, "{\"Monitoring\":[\"Read_Only\"]}");
 
             new UserRole().Migrate(ConnectionString);
 
@@ -161,6 +167,8 @@ namespace MigrationTests
             Assert.Equal(new[] { "Read_Only" }, custom.Service_Bus);
             Assert.False(custom.IsAdmin);
             Assert.Equal("{}", Scalar("SELECT JsonConfig FROM Roles WHERE Id = @p0", 1));
+            Assert.Equal(new object[] { DBNull.Value, "" }, Rows("SELECT JsonConfig FROM Roles WHERE Id IN (5, 6) ORDER BY Id").Select(row => row[0]));
+            Assert.Equal(new[] { "Read_Only" }, JsonSerializerHelper.Deserialize<NewUserConfig>((string)Scalar("SELECT JsonConfig FROM Roles WHERE Id = @p0", 7)).Monitoring);
         }
 
         [Fact]
