@@ -38,7 +38,7 @@ public class Activities
             // the rest keep their old JSON.
             try
             {
-                var command = new SqlCommand($"SELECT Id,Configuration from Activityconfigurations", connection);
+                var command = new SqlCommand(DBQueries.GetActivityConfigurations, connection);
                 connection.Open();
                
                 // Every row is read into memory and the reader is closed before any further
@@ -82,7 +82,7 @@ public class Activities
                         // A null source id skips the lookup, so SourceResourceId stays Guid.Empty.
                         if (_SourceResourceId != null)
                         {
-                            var command1 = new SqlCommand($"SELECT Id, AzureResourceId, Type from Resources WHERE [AzureResourceId]=@AzureResourceId", connection);
+                            var command1 = new SqlCommand(DBQueries.GetResourceByAzureResourceId, connection);
                             command1.Parameters.AddWithValue("@AzureResourceId", _SourceResourceId);
                             var readerResources = command1.ExecuteReader();
                             if (readerResources.HasRows)
@@ -103,7 +103,7 @@ public class Activities
                         // one read.
                         if (_DestinationResourceId != null)
                         {
-                            var command1 = new SqlCommand($"SELECT Id, AzureResourceId, Type from Resources WHERE [AzureResourceId]=@AzureResourceId", connection);
+                            var command1 = new SqlCommand(DBQueries.GetResourceByAzureResourceId, connection);
                             command1.Parameters.AddWithValue("@AzureResourceId", _DestinationResourceId);
                             var readerResources = command1.ExecuteReader();
                             if (readerResources.HasRows)
@@ -125,7 +125,7 @@ public class Activities
                     // this connection while they execute.
                     foreach (var config in newConfigs)
                     {
-                        var command1 = new SqlCommand($"UPDATE Activityconfigurations SET [Configuration] = @Configuration WHERE [Id]=@Id", connection);
+                        var command1 = new SqlCommand(DBQueries.MigrateActivityConfigurations, connection);
                         // Formatting.None writes compact single-line JSON in the new shape,
                         // replacing the old document in place.
                         command1.Parameters.AddWithValue("@Configuration", JsonSerializerHelper.Serialize(config.activityConfiguration, Newtonsoft.Json.Formatting.None));
@@ -153,7 +153,7 @@ public class Activities
         {
             try
             {
-                var command = new SqlCommand($"SELECT Id,Configuration from Activities", connection);
+                var command = new SqlCommand(DBQueries.GetActivities, connection);
                 connection.Open();
 
                 var reader = command.ExecuteReader();
@@ -186,7 +186,7 @@ public class Activities
                         _new.activityConfiguration = mapConfiguration(config.activityConfiguration);
                         if (_SourceResourceId != null)
                         {
-                            var command1 = new SqlCommand($"SELECT Id, AzureResourceId, Type from Resources WHERE [AzureResourceId]=@AzureResourceId", connection);
+                            var command1 = new SqlCommand(DBQueries.GetResourceByAzureResourceId, connection);
                             command1.Parameters.AddWithValue("@AzureResourceId", _SourceResourceId);
                             var readerResources = command1.ExecuteReader();
                             if (readerResources.HasRows)
@@ -201,7 +201,7 @@ public class Activities
                         }
                         if (_DestinationResourceId != null)
                         {
-                            var command1 = new SqlCommand($"SELECT Id, AzureResourceId, Type from Resources WHERE [AzureResourceId]=@AzureResourceId", connection);
+                            var command1 = new SqlCommand(DBQueries.GetResourceByAzureResourceId, connection);
                             command1.Parameters.AddWithValue("@AzureResourceId", _DestinationResourceId);
                             var readerResources = command1.ExecuteReader();
                             if (readerResources.HasRows)
@@ -222,7 +222,7 @@ public class Activities
                     // Each Activities row is rewritten with its mapped JSON, keyed by its Id.
                     foreach (var config in newConfigs)
                     {
-                        var command1 = new SqlCommand($"UPDATE Activities SET [Configuration] = @Configuration WHERE [Id]=@Id", connection);
+                        var command1 = new SqlCommand(DBQueries.MigrateActivities, connection);
                         command1.Parameters.AddWithValue("@Configuration", JsonSerializerHelper.Serialize(config.activityConfiguration, Newtonsoft.Json.Formatting.None));
                         command1.Parameters.AddWithValue("@Id", config.Id);
                         command1.ExecuteNonQuery();

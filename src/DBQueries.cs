@@ -44,6 +44,7 @@ public class DBQueries
     /// </summary>
     public const string DropGAManagementColumn = "ALTER TABLE GovernanceAudit_Management DROP COLUMN ProcessedById";
     public const string DropGAMessagingColumn = "ALTER TABLE GovernanceAudit_Messaging DROP COLUMN ProcessedById";
+    public const string GetColumnCount = "SELECT COUNT(*) FROM INFORMATION_SCHEMA.COLUMNS WHERE TABLE_NAME = @Table AND COLUMN_NAME = @Column";
 
     public const string GetCompositeApplications = "SELECT Id FROM CompositeApplications";
     public const string GetCAResourceMappingsByCAId = "SELECT * FROM [dbo].[Mapping_CompositeApplication_Resource] WHERE CompositeApplicationId = @CompositeApplicationId";

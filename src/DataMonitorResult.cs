@@ -18,7 +18,7 @@ public class DataMonitorResult
             {
                 try
                 {
-                var command = new SqlCommand("SELECT [Id],[ResourceId],[MetricConfiguration] FROM DataMonitorResults", connection);
+                var command = new SqlCommand(DBQueries.GetDataMonitorResults, connection);
                     connection.Open();
 
                     // All rows are buffered and the reader is closed before the per-row lookups,
@@ -62,7 +62,7 @@ public class DataMonitorResult
                                 // One alert is added for each Resources row whose Id matches,
                                 // which is at most one row if Id is unique. When nothing matches,
                                 // the list stays empty and is still written as an empty XML list.
-                                var command1 = new SqlCommand($"SELECT AzureResourceId, Type from Resources WHERE [Id]=@Id", connection);
+                                var command1 = new SqlCommand(DBQueries.GetResourceByResourceId, connection);
                                 command1.Parameters.AddWithValue("@Id", oldDMResult.ResourceId);
                                 var readerResources = command1.ExecuteReader();
                                 if (readerResources.HasRows)
@@ -93,7 +93,7 @@ public class DataMonitorResult
                             serializer.Serialize(stringWriter, DRResult.dataMonitorAlerts);
                             string dmAlert = stringWriter.ToString();
                             stringWriter.Close();
-                            var command1 = new SqlCommand($"UPDATE DataMonitorResults SET [DataMonitorAlert]=@DataMonitorAlert WHERE [Id]=@Id", connection);
+                            var command1 = new SqlCommand(DBQueries.MigrateDataMonitorResults, connection);
                             command1.Parameters.AddWithValue("@DataMonitorAlert", dmAlert);
                             command1.Parameters.AddWithValue("@Id", DRResult.Id);
                             command1.ExecuteNonQuery();
@@ -101,7 +101,7 @@ public class DataMonitorResult
                         }
                             // The columns are dropped only after every row has been updated,
                             // because the updates were built from the data in these columns.
-                            var command2 = new SqlCommand("ALTER TABLE DataMonitorResults DROP COLUMN ResourceId, MetricConfiguration", connection);
+                            var command2 = new SqlCommand(DBQueries.DropDataMonitorResultsColumn, connection);
                             command2.ExecuteNonQuery();
 
                     }
@@ -111,7 +111,7 @@ public class DataMonitorResult
 
                         // An empty table still gets its old columns dropped, so the schema ends up
                         // the same either way.
-                        var command2 = new SqlCommand("ALTER TABLE DataMonitorResults DROP COLUMN ResourceId, MetricConfiguration", connection);
+                        var command2 = new SqlCommand(DBQueries.DropDataMonitorResultsColumn, connection);
                       command2.ExecuteNonQuery();
                         return TotalRows;
                     }

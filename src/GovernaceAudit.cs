@@ -18,7 +18,7 @@ public class GovernaceAudit
         {
             try
             {
-                var command = new SqlCommand($"SELECT Id, ProcessedById FROM [dbo].[GovernanceAudit_Management]", connection);
+                var command = new SqlCommand(DBQueries.GetGAManagementRecords, connection);
                 connection.Open();
 
 
@@ -45,7 +45,7 @@ public class GovernaceAudit
                         NewGAConfiguration _new = new NewGAConfiguration();
                         _new.Id = config.Id;
                         
-                            var command1 = new SqlCommand($"SELECT EmailId FROM Users WHERE Id = @Id", connection);
+                            var command1 = new SqlCommand(DBQueries.GetUserEmail, connection);
                             command1.Parameters.AddWithValue("@Id", config.ProcessedById);
                             var readerResources = command1.ExecuteReader();
                             if (readerResources.HasRows)
@@ -66,7 +66,7 @@ public class GovernaceAudit
 
                     foreach (var config in newGAConfigs)
                     {
-                        var command1 = new SqlCommand($"UPDATE GovernanceAudit_Management SET ProcessedBy = @ProcessedBy WHERE Id = @Id", connection);
+                        var command1 = new SqlCommand(DBQueries.MigrateGAManagementRecords, connection);
                         command1.Parameters.AddWithValue("@ProcessedBy", (object)config.ProcessedBy ?? DBNull.Value);
                         command1.Parameters.AddWithValue("@Id", config.Id);
                         command1.ExecuteNonQuery();
@@ -74,7 +74,7 @@ public class GovernaceAudit
                     }
                     // ProcessedById is dropped only after all ProcessedBy values are written,
                     // since they were derived from it.
-                    var command2 = new SqlCommand("ALTER TABLE GovernanceAudit_Management DROP COLUMN ProcessedById", connection);
+                    var command2 = new SqlCommand(DBQueries.DropGAManagementColumn, connection);
                     command2.ExecuteNonQuery();
                 }
                 else
@@ -83,7 +83,7 @@ public class GovernaceAudit
 
                     // With no rows, the column is still dropped, so both branches leave the same
                     // schema.
-                    var command2 = new SqlCommand("ALTER TABLE GovernanceAudit_Management DROP COLUMN ProcessedById", connection);
+                    var command2 = new SqlCommand(DBQueries.DropGAManagementColumn, connection);
                     command2.ExecuteNonQuery();
                 }
             }
@@ -103,7 +103,7 @@ public class GovernaceAudit
         {
             try
             {
-                var command = new SqlCommand($"SELECT Id, ProcessedById FROM [dbo].[GovernanceAudit_Messaging]", connection);
+                var command = new SqlCommand(DBQueries.GetGAMessagingRecords, connection);
                 connection.Open();
 
 
@@ -126,7 +126,7 @@ public class GovernaceAudit
                         NewGAConfiguration _new = new NewGAConfiguration();
                         _new.Id = config.Id;
 
-                        var command1 = new SqlCommand($"SELECT EmailId FROM Users WHERE Id = @Id", connection);
+                        var command1 = new SqlCommand(DBQueries.GetUserEmail, connection);
                         command1.Parameters.AddWithValue("@Id", config.ProcessedById);
                         var readerResources = command1.ExecuteReader();
                         if (readerResources.HasRows)
@@ -145,21 +145,21 @@ public class GovernaceAudit
 
                     foreach (var config in newGAConfigs)
                     {
-                        var command1 = new SqlCommand($"UPDATE GovernanceAudit_Messaging SET ProcessedBy = @ProcessedBy WHERE Id = @Id", connection);
+                        var command1 = new SqlCommand(DBQueries.MigrateGAMessagingRecords, connection);
                         command1.Parameters.AddWithValue("@ProcessedBy", (object)config.ProcessedBy ?? DBNull.Value);
                         command1.Parameters.AddWithValue("@Id", config.Id);
                         command1.ExecuteNonQuery();
 
                     }
                     // The drop comes after the updates for the same reason as in the first table.
-                    var command2 = new SqlCommand("ALTER TABLE GovernanceAudit_Messaging DROP COLUMN ProcessedById", connection);
+                    var command2 = new SqlCommand(DBQueries.DropGAMessagingColumn, connection);
                     command2.ExecuteNonQuery();
                 }
                 else
                 {
                     reader.Close();
 
-                    var command2 = new SqlCommand("ALTER TABLE GovernanceAudit_Messaging DROP COLUMN ProcessedById", connection);
+                    var command2 = new SqlCommand(DBQueries.DropGAMessagingColumn, connection);
                     command2.ExecuteNonQuery();
                 }
             }
@@ -178,7 +178,7 @@ public class GovernaceAudit
     {
         using (var connection = new SqlConnection(_connectionString))
         {
-            var command = new SqlCommand("SELECT COUNT(*) FROM INFORMATION_SCHEMA.COLUMNS WHERE TABLE_NAME = @Table AND COLUMN_NAME = @Column", connection);
+            var command = new SqlCommand(DBQueries.GetColumnCount, connection);
             command.Parameters.AddWithValue("@Table", table);
             command.Parameters.AddWithValue("@Column", column);
             connection.Open();

@@ -23,7 +23,7 @@ public class Mapping_CA_Resource
             {
                 try
                 {
-                    SqlCommand Cmd = new SqlCommand("SELECT Id FROM CompositeApplications", connection);
+                    SqlCommand Cmd = new SqlCommand(DBQueries.GetCompositeApplications, connection);
                     connection.Open();                    
                     // All application ids are read into memory first because this reader has to be
                     // closed before the per-application commands can run on the same connection.
@@ -46,7 +46,7 @@ public class Mapping_CA_Resource
                             //get all mapping_CA_resource rows
                             List<CompApp_Resource> compApp_ResourceList = new List<CompApp_Resource>();
 
-                            SqlCommand cmd = new SqlCommand("SELECT * FROM [dbo].[Mapping_CompositeApplication_Resource] WHERE CompositeApplicationId = @CompositeApplicationId", connection);
+                            SqlCommand cmd = new SqlCommand(DBQueries.GetCAResourceMappingsByCAId, connection);
                             cmd.Parameters.AddWithValue("@CompositeApplicationId", appId);
 
                             SqlDataReader dr = cmd.ExecuteReader();
@@ -117,7 +117,7 @@ public class Mapping_CA_Resource
                                 // comes from the row; the data monitor and watch lists below set
                                 // their type by hand because those come from their own tables.
                                 List<Monitor> thresholdMonitors = new List<Monitor>();
-                                SqlCommand thresholdCmd = new SqlCommand("SELECT * FROM Monitors WHERE CompositeApplicationId = @CompositeApplicationId", connection);
+                                SqlCommand thresholdCmd = new SqlCommand(DBQueries.GetMonitorsByCAId, connection);
                                 thresholdCmd.Parameters.AddWithValue("@CompositeApplicationId", appId);
                                 SqlDataReader thresholdDataReader = thresholdCmd.ExecuteReader();
                                 if (thresholdDataReader.HasRows)
@@ -135,7 +135,7 @@ public class Mapping_CA_Resource
                                 }
                                 thresholdDataReader.Close();
                                 List<Monitor> dataMonitors = new List<Monitor>();
-                                SqlCommand dataCmd = new SqlCommand("SELECT * FROM DataMonitor WHERE CompositeApplicationId = @CompositeApplicationId", connection);
+                                SqlCommand dataCmd = new SqlCommand(DBQueries.GetDataMonitorsByCAId, connection);
                                 dataCmd.Parameters.AddWithValue("@CompositeApplicationId", appId);
                                 SqlDataReader dataDataReader = dataCmd.ExecuteReader();
                                 if (dataDataReader.HasRows)
@@ -151,7 +151,7 @@ public class Mapping_CA_Resource
                                 }
                                 dataDataReader.Close();
                                 List<Monitor> watchMonitors = new List<Monitor>();
-                                SqlCommand watchCmd = new SqlCommand("SELECT * FROM Watch WHERE CompositeApplicationId = @CompositeApplicationId", connection);
+                                SqlCommand watchCmd = new SqlCommand(DBQueries.GetWatchMonitorsByCAId, connection);
                                 watchCmd.Parameters.AddWithValue("@CompositeApplicationId", appId);
                                 SqlDataReader watchDataReader = watchCmd.ExecuteReader();
                                 if (watchDataReader.HasRows)
@@ -177,7 +177,7 @@ public class Mapping_CA_Resource
                                     foreach (Monitor monitor in thresholdMonitors)
                                     {
                                         bool monitorFound = false;
-                                        SqlCommand thMapping_MonitorResourceCmd = new SqlCommand("SELECT * FROM Mapping_Monitor_Resource WHERE MonitorId = @MonitorId AND ResourceId = @ResourceId", connection);
+                                        SqlCommand thMapping_MonitorResourceCmd = new SqlCommand(DBQueries.GetMappingMonitorResource, connection);
                                         thMapping_MonitorResourceCmd.Parameters.AddWithValue("@MonitorId", monitor.Id);
                                         thMapping_MonitorResourceCmd.Parameters.AddWithValue("@ResourceId", resource.ResourceId);
                                         // Only whether a mapping row exists matters here; its
@@ -222,7 +222,7 @@ public class Mapping_CA_Resource
                                     foreach (Monitor monitor in dataMonitors)
                                     {
                                         bool monitorFound = false;
-                                        SqlCommand datamon_mapmonitor_ResourceCmd = new SqlCommand("SELECT * FROM Mapping_DataMonitor_Resource WHERE DataMonitorId = @DataMonitorId AND ResourceId = @ResourceId", connection);
+                                        SqlCommand datamon_mapmonitor_ResourceCmd = new SqlCommand(DBQueries.GetMappingDMResource, connection);
                                         datamon_mapmonitor_ResourceCmd.Parameters.AddWithValue("@DataMonitorId", monitor.Id);
                                         datamon_mapmonitor_ResourceCmd.Parameters.AddWithValue("@ResourceId", resource.ResourceId);
                                         SqlDataReader datamon_mapmonitor_ResourceDataReader = datamon_mapmonitor_ResourceCmd.ExecuteReader();
@@ -249,7 +249,7 @@ public class Mapping_CA_Resource
                                     foreach (Monitor monitor in watchMonitors)
                                     {
                                         bool monitorFound = false;
-                                        SqlCommand watch_mapmonitor_ResourceCmd = new SqlCommand("SELECT * FROM Mapping_Watch_Resource WHERE WatchId = @WatchId AND ResourceId = @ResourceId", connection);
+                                        SqlCommand watch_mapmonitor_ResourceCmd = new SqlCommand(DBQueries.GetMappingWatchResource, connection);
                                         watch_mapmonitor_ResourceCmd.Parameters.AddWithValue("@WatchId", monitor.Id);
                                         watch_mapmonitor_ResourceCmd.Parameters.AddWithValue("@ResourceId", resource.ResourceId);
                                         SqlDataReader watch_mapmonitor_ResourceDataReader = watch_mapmonitor_ResourceCmd.ExecuteReader();
@@ -288,12 +288,7 @@ public class Mapping_CA_Resource
                         // row with all four columns empty was never mapped to any monitor and gets
                         // status 3, NotMapped. Rows still NULL in a column do not match the = ''
                         // test.
-                        SqlCommand naStatus = new SqlCommand(@" UPDATE [Mapping_CompositeApplication_Resource]
-                                                SET MonitorStatus = 3 WHERE 
-                                                ThresholdMonitorIssues='' AND 
-                                                StatusMonitorIssues='' AND 
-                                                WatchMonitorIssues='' AND 
-                                                DataMonitorIssues =''", connection);
+                        SqlCommand naStatus = new SqlCommand(DBQueries.UpdateMonitorState, connection);
                         // This runs once, after every application, so it sees the empty strings
                         // written by all the earlier updates.
                         naStatus.ExecuteNonQuery();
@@ -325,13 +320,7 @@ public class Mapping_CA_Resource
             {
                 try
                 {
-                    SqlCommand cmd = new SqlCommand(@"UPDATE Mapping_CompositeApplication_Resource
-                                                SET ThresholdMonitorIssues = @ThresholdMonitorIssues,
-                                                StatusMonitorIssues = @StatusMonitorIssues,
-                                                DataMonitorIssues = @DataMonitorIssues,
-                                                WatchMonitorIssues = @WatchMonitorIssues,
-                                                MonitorStatus = 4
-                                                WHERE Id=@Id", connection);
+                    SqlCommand cmd = new SqlCommand(DBQueries.UpdateMonitorIssues, connection);
                     connection.Open();
                     if (resource.ThresholdMonitorIssues != null)
                     {

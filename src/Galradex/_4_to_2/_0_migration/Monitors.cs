@@ -22,7 +22,7 @@ using System.Xml.Serialization;
             {
                 try
                 {
-                    SqlCommand Cmd = new SqlCommand(@"SELECT [Id] ,[SerializedConfiguration],[Type] FROM Monitors", connection);
+                    SqlCommand Cmd = new SqlCommand(DBQueries.GetMonitors, connection);
                     connection.Open();
                     SqlDataReader dr = Cmd.ExecuteReader();
                     if (dr.HasRows)
@@ -86,7 +86,7 @@ using System.Xml.Serialization;
                         foreach (NewConfiguration newConfiguration in newConfigurations)
                         {
                             string xml = string.Empty;
-                            SqlCommand updateCmd = new SqlCommand(@"UPDATE Monitors SET [SerializedConfiguration] = @SerializedConfiguration WHERE [Id]=@Id", connection);
+                            SqlCommand updateCmd = new SqlCommand(DBQueries.MigrateMonitors, connection);
                             // Types other than Threshold and Status leave xml empty, so their
                             // stored configuration is replaced with an empty string.
                             if (newConfiguration.Type.Equals(MonitorType.Threshold))
