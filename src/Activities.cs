@@ -51,7 +51,7 @@ public class Activities
                     
                     while (reader.Read())
                     {
-                        var OldConfiguration = new OldConfigurations();
+                        var oldConfiguration = new OldConfigurations();
                         var config = (string)reader["Configuration"];
                         // A row that an earlier, failed run converted has SourceAzureId already,
                         // and is left as it is.
@@ -61,9 +61,9 @@ public class Activities
                         }
                         // The stored JSON still has the old shape, with the source and destination
                         // as strings, so it is read as OldConfig rather than NewConfig.
-                        OldConfiguration.activityConfiguration = JsonSerializerHelper.Deserialize<OldConfig>(config);
-                        OldConfiguration.Id = (Guid)reader["Id"];
-                        oldConfigs.Add(OldConfiguration);
+                        oldConfiguration.activityConfiguration = JsonSerializerHelper.Deserialize<OldConfig>(config);
+                        oldConfiguration.Id = (Guid)reader["Id"];
+                        oldConfigs.Add(oldConfiguration);
                     }
                     reader.Close();
 
@@ -162,15 +162,15 @@ public class Activities
 
                     while (reader.Read())
                     {
-                        var OldConfiguration = new OldConfigurations();
+                        var oldConfiguration = new OldConfigurations();
                         var config = (string)reader["Configuration"];
                         if (Newtonsoft.Json.Linq.JObject.Parse(config).ContainsKey("SourceAzureId"))
                         {
                             continue;
                         }
-                        OldConfiguration.activityConfiguration = JsonSerializerHelper.Deserialize<OldConfig>(config);
-                        OldConfiguration.Id = (Guid)reader["Id"];
-                        oldConfigs.Add(OldConfiguration);
+                        oldConfiguration.activityConfiguration = JsonSerializerHelper.Deserialize<OldConfig>(config);
+                        oldConfiguration.Id = (Guid)reader["Id"];
+                        oldConfigs.Add(oldConfiguration);
                     }
                     reader.Close();
 

@@ -47,18 +47,18 @@ public class GovernaceAudit
                         
                             var command1 = new SqlCommand(DBQueries.GetUserEmail, connection);
                             command1.Parameters.AddWithValue("@Id", config.ProcessedById);
-                            var readerResources = command1.ExecuteReader();
-                            if (readerResources.HasRows)
+                            var readerUsers = command1.ExecuteReader();
+                            if (readerUsers.HasRows)
                             {
                                 // If Users has several rows with this Id, the last e-mail read is
                                 // kept. If it has none, ProcessedBy is written as NULL.
-                                while (readerResources.Read())
+                                while (readerUsers.Read())
                                 {
-                                    _new.ProcessedBy = (string)readerResources["EmailId"];
+                                    _new.ProcessedBy = (string)readerUsers["EmailId"];
                                 }
 
                             }
-                            readerResources.Close();
+                            readerUsers.Close();
                         
                         newGAConfigs.Add(_new);
 
@@ -128,16 +128,16 @@ public class GovernaceAudit
 
                         var command1 = new SqlCommand(DBQueries.GetUserEmail, connection);
                         command1.Parameters.AddWithValue("@Id", config.ProcessedById);
-                        var readerResources = command1.ExecuteReader();
-                        if (readerResources.HasRows)
+                        var readerUsers = command1.ExecuteReader();
+                        if (readerUsers.HasRows)
                         {
-                            while (readerResources.Read())
+                            while (readerUsers.Read())
                             {
-                                _new.ProcessedBy = (string)readerResources["EmailId"];
+                                _new.ProcessedBy = (string)readerUsers["EmailId"];
                             }
 
                         }
-                        readerResources.Close();
+                        readerUsers.Close();
 
                         newGAConfigs.Add(_new);
 

@@ -116,24 +116,24 @@ public class Mapping_CA_Resource
                                 // Monitors holds both threshold and status monitors, so the type
                                 // comes from the row; the data monitor and watch lists below set
                                 // their type by hand because those come from their own tables.
-                                List<Monitor> thresholdMonitors = new List<Monitor>();
-                                SqlCommand thresholdCmd = new SqlCommand(DBQueries.GetMonitorsByCAId, connection);
-                                thresholdCmd.Parameters.AddWithValue("@CompositeApplicationId", appId);
-                                SqlDataReader thresholdDataReader = thresholdCmd.ExecuteReader();
-                                if (thresholdDataReader.HasRows)
+                                List<Monitor> monitors = new List<Monitor>();
+                                SqlCommand monitorsCmd = new SqlCommand(DBQueries.GetMonitorsByCAId, connection);
+                                monitorsCmd.Parameters.AddWithValue("@CompositeApplicationId", appId);
+                                SqlDataReader monitorsDataReader = monitorsCmd.ExecuteReader();
+                                if (monitorsDataReader.HasRows)
                                 {
-                                    while (thresholdDataReader.Read())
+                                    while (monitorsDataReader.Read())
                                     {
                                         Monitor monitor = new Monitor();
-                                        monitor.Id = (Guid)thresholdDataReader["Id"];
+                                        monitor.Id = (Guid)monitorsDataReader["Id"];
                                         // The cast assumes the stored Type value matches the
                                         // MonitorType numbering, which runs 1 to 4.
-                                        monitor.MonitorType = (MonitorType)thresholdDataReader["Type"];
-                                        monitor.Name = (string)thresholdDataReader["Name"];
-                                        thresholdMonitors.Add(monitor);
+                                        monitor.MonitorType = (MonitorType)monitorsDataReader["Type"];
+                                        monitor.Name = (string)monitorsDataReader["Name"];
+                                        monitors.Add(monitor);
                                     }
                                 }
-                                thresholdDataReader.Close();
+                                monitorsDataReader.Close();
                                 List<Monitor> dataMonitors = new List<Monitor>();
                                 SqlCommand dataCmd = new SqlCommand(DBQueries.GetDataMonitorsByCAId, connection);
                                 dataCmd.Parameters.AddWithValue("@CompositeApplicationId", appId);
@@ -174,20 +174,20 @@ public class Mapping_CA_Resource
                                 // and 5 monitors make 50 lookups.
                                 foreach (CompApp_Resource resource in compApp_ResourceList)
                                 {
-                                    foreach (Monitor monitor in thresholdMonitors)
+                                    foreach (Monitor monitor in monitors)
                                     {
                                         bool monitorFound = false;
-                                        SqlCommand thMapping_MonitorResourceCmd = new SqlCommand(DBQueries.GetMappingMonitorResource, connection);
-                                        thMapping_MonitorResourceCmd.Parameters.AddWithValue("@MonitorId", monitor.Id);
-                                        thMapping_MonitorResourceCmd.Parameters.AddWithValue("@ResourceId", resource.ResourceId);
+                                        SqlCommand mapping_MonitorResourceCmd = new SqlCommand(DBQueries.GetMappingMonitorResource, connection);
+                                        mapping_MonitorResourceCmd.Parameters.AddWithValue("@MonitorId", monitor.Id);
+                                        mapping_MonitorResourceCmd.Parameters.AddWithValue("@ResourceId", resource.ResourceId);
                                         // Only whether a mapping row exists matters here; its
                                         // columns are never read.
-                                        SqlDataReader thMapping_MonitorResourceDataReader = thMapping_MonitorResourceCmd.ExecuteReader();
-                                        if (thMapping_MonitorResourceDataReader.HasRows)
+                                        SqlDataReader mapping_MonitorResourceDataReader = mapping_MonitorResourceCmd.ExecuteReader();
+                                        if (mapping_MonitorResourceDataReader.HasRows)
                                         {
                                             monitorFound = true;
                                         }
-                                        thMapping_MonitorResourceDataReader.Close();
+                                        mapping_MonitorResourceDataReader.Close();
                                         // A Monitors row whose type is neither Threshold nor
                                         // Status is matched but adds nothing to either list, yet
                                         // it still leads to a row update.

@@ -121,7 +121,7 @@ public class UserRole
     /// </summary>
     public void updateNormalUserConfig(string _connectionString)
     {
-       List<Guid> _CAResourceGuidList = new List<Guid>();
+       List<Guid> _CAGuidList = new List<Guid>();
        
         NewUserConfig _NewUserConfig = new NewUserConfig();
         _NewUserConfig.Activities = new List<string>();
@@ -174,17 +174,17 @@ public class UserRole
                 {
                     // Composite application Ids are uniqueidentifier columns. They are stored as
                     // Guid strings in Allowed_CA.
-                    Guid _CANewResourceGuid = (Guid)reader["Id"];
-                    _CAResourceGuidList.Add(_CANewResourceGuid);
+                    Guid _CAGuid = (Guid)reader["Id"];
+                    _CAGuidList.Add(_CAGuid);
                 }
               
             }
             reader.Close();
-            if(_CAResourceGuidList.Count>0)
+            if(_CAGuidList.Count>0)
             {
-                foreach (Guid _CANewResourceGuid in _CAResourceGuidList)
+                foreach (Guid _CAGuid in _CAGuidList)
                 {
-                    _NewUserConfig.Allowed_CA.Add(_CANewResourceGuid.ToString());
+                    _NewUserConfig.Allowed_CA.Add(_CAGuid.ToString());
                 }
                 
             }
