@@ -250,7 +250,7 @@ public class Activities
     /// </summary>
     private NewConfig mapConfiguration(OldConfig OldConfig)
     {
-        var NewConfiguration = new NewConfig()
+        return new NewConfig()
         {
             DeadLetterReason = OldConfig.DeadLetterReason,
             DestinationAzureId = OldConfig.DestinationResourceId,
@@ -268,7 +268,6 @@ public class Activities
             SubscriptionName = OldConfig.SubscriptionName,
             Type = OldConfig.Type,
             };
-        return NewConfiguration;
 
     }
 

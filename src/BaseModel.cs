@@ -60,7 +60,7 @@ public static class JsonSerializerHelper
 
         try
         {
-            JToken token = JToken.Parse(item);
+            JToken.Parse(item);
             return true;
         }
         catch (Exception)

@@ -34,8 +34,7 @@ public class Mapping_CA_Resource
                         while (dr1.Read())
                         {
 
-                            Guid id = (Guid)dr1["Id"];
-                            appIds.Add(id);
+                            appIds.Add((Guid)dr1["Id"]);
                         }
                         dr1.Close();
                         #endregion

@@ -174,8 +174,7 @@ public class UserRole
                 {
                     // Composite application Ids are uniqueidentifier columns. They are stored as
                     // Guid strings in Allowed_CA.
-                    Guid _CAGuid = (Guid)reader["Id"];
-                    _CAGuidList.Add(_CAGuid);
+                    _CAGuidList.Add((Guid)reader["Id"]);
                 }
               
             }
