@@ -58,8 +58,8 @@ namespace Galradex._4_to_2._0_migration
                     Mapping_CA_Resource mappingCaResource = new Mapping_CA_Resource();
                     UserRole userRole = new UserRole();
                     Migration migration = new Migration();
-                    // Presumably readies the upgrade-flag settings that each TestIfModuleUpgraded
-                    // check below reads.
+                    // Seeds the upgrade-flag settings that each TestIfModuleUpgraded check below
+                    // reads.
                     migration.SetSettingsValues(connectionString);
                     // Each step sets its flag only after Migrate returns, so a step that throws
                     // runs again from the start next time. That matters for Mapping_CA_Resource,
