@@ -135,10 +135,6 @@ public class Activities
                     }
                 }
             }
-            catch (Exception)
-            {
-                throw;
-            }
             finally
             {
                 connection.Close();
@@ -229,10 +225,6 @@ public class Activities
 
                     }
                 }
-            }
-            catch (Exception)
-            {
-                throw;
             }
             finally
             {
